@@ -157,7 +157,7 @@ internal sealed class ClassicSession : GameSessionBase
             return new GameSnapshot
             {
                 Game = Game,
-                Mode = _gaveUpDetecting ? GameMode.Unknown : GameMode.Starting,
+                Mode = _gaveUpDetecting ? GameMode.Unknown : GameMode.StartingUp,
                 SessionStart = SessionStart,
                 VersionLabel = _unsupportedLabel,
                 VersionSupported = !_gaveUpDetecting
@@ -196,7 +196,7 @@ internal sealed class ClassicSession : GameSessionBase
         // yields Unknown.
         if (state < 7)
         {
-            return snapshot with { Mode = GameMode.Starting };
+            return snapshot with { Mode = GameMode.StartingUp };
         }
 
         if (state == 7)
@@ -371,7 +371,7 @@ internal sealed class ClassicSession : GameSessionBase
         if (missionIndex == 0)
         {
             _lastMissionThread = null;
-            return (PlayerActivity.BetweenMissions, null);
+            return (PlayerActivity.FreeRoam, null);
         }
 
         var (scriptName, position) = FindMissionScript(version, a);
@@ -388,7 +388,7 @@ internal sealed class ClassicSession : GameSessionBase
             _lastMissionThread = key;
         }
 
-        return (PlayerActivity.MissionRunning, thread);
+        return (PlayerActivity.Mission, thread);
     }
 
     /// <summary>
@@ -519,7 +519,7 @@ internal sealed class ClassicSession : GameSessionBase
 
         return new CompletionInfo(
             Math.Min(100, made * 100 / denominator),
-            CompletionSource.ExactAreas,
+            CompletionSource.LiveStats,
             null);
     }
 
