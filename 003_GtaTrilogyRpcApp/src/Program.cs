@@ -4,6 +4,7 @@ using GtaTrilogyRpc.Core.Discord;
 using GtaTrilogyRpc.Core.Games;
 using GtaTrilogyRpc.Core.Services;
 using GtaTrilogyRpc.Games.Gta3;
+using GtaTrilogyRpc.Games.SanAndreas;
 
 namespace GtaTrilogyRpc.App;
 
@@ -26,7 +27,7 @@ public static class Program
         }
 
         var publisher = new PresencePublisher();
-        var service = new PresenceService(new IGameIntegration[] { new Gta3Integration() }, publisher, () => config);
+        var service = new PresenceService(new IGameIntegration[] { new Gta3Integration(), new SanAndreasIntegration() }, publisher, () => config);
         service.StatusChanged += status => Console.WriteLine("Status: " + status);
         publisher.StatusChanged += status => Console.WriteLine("Discord: " + status);
         service.Start();
