@@ -57,7 +57,7 @@ public class Gta3Tests
     }
 
     private static IGameSession Attach(StandInGame game) =>
-        new Gta3Integration().Attach(Process.GetProcessById(game.Start().Id), new GameSettings());
+        new Gta3Integration().Attach(Process.GetProcessById(game.Start().Id), new GameSettings())!;
 
     [Fact]
     public async Task PresenceFollowsTheGameFromAttachToExit()
