@@ -35,7 +35,7 @@ public class Gta3Tests
             game.Set(v.VerifySite!.Value, v.Address);
         game.Set(V.GameState.Address, 9u);
         game.Set(V.Players.Address, Ped);
-        game.Set(Ped + 0x34, Concat(BitConverter.GetBytes(10f), BitConverter.GetBytes(10f), BitConverter.GetBytes(5f)));
+        game.Set(Ped + 0x34, 10f, 10f, 5f);
         game.Set(Ped + 0x310, Car);
         game.Set(Car + 0x5C, BitConverter.GetBytes((short)110));
         game.Set(V.OnAMissionFlag.Address, Flag);

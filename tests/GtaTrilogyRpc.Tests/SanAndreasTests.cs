@@ -26,15 +26,15 @@ public class SanAndreasTests
         game.Set(V.GameState.Address, 9u);
         game.Set(V.Players.Address, Ped);
         game.Set(Ped + 0x14, Matrix);
-        game.Set(Matrix + 0x30, Concat(BitConverter.GetBytes(2400f), BitConverter.GetBytes(-1700f), BitConverter.GetBytes(13f)));
-        game.Set(Ped + 0x04, Concat(BitConverter.GetBytes(2400f), BitConverter.GetBytes(-1400f), BitConverter.GetBytes(13f)));
+        game.Set(Matrix + 0x30, 2400f, -1700f, 13f);
+        game.Set(Ped + 0x04, 2400f, -1400f, 13f);
         game.Set(Ped + 0x58C, Car);
         game.Set(Car + 0x22, BitConverter.GetBytes((short)400));
         game.Set(V.OnAMissionFlag.Address, Flag);
         game.Set(V.ActiveScripts.Address, Script);
         game.Set(Script + 0x08, "GROVE2");
         game.Set(Script + 0xDC, 1);
-        game.Set(V.StatsFloat.Address, Concat(BitConverter.GetBytes(60f), BitConverter.GetBytes(120f)));
+        game.Set(V.StatsFloat.Address, 60f, 120f);
 
         game.WriteFile("text/american.gxt", SaGxt(false, ("LA", "Los Santos"), ("GAN1", "Grove Street"), ("ELCO", "East Los Santos"),
             ("LANDSTK", "Landstalker"), ("GRO2", "Sweet & Kendl")));

@@ -38,7 +38,7 @@ internal sealed class StandInGame : IDisposable
 
     public void Set(uint address, uint value) => Set(address, BitConverter.GetBytes(value));
 
-    public void Set(uint address, float value) => Set(address, BitConverter.GetBytes(value));
+    public void Set(uint address, params float[] values) => Set(address, values.SelectMany(BitConverter.GetBytes).ToArray());
 
     public void Set(uint address, string ascii) => Set(address, Encoding.ASCII.GetBytes(ascii + "\0"));
 
