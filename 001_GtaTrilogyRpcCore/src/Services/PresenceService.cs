@@ -40,6 +40,8 @@ public sealed class PresenceService : IAsyncDisposable
     /// thread.
     /// </summary>
     private volatile bool _paused;
+    // Held by the setter and by Tick's check-and-publish, so a pause can't land between the two.
+    private readonly object _pauseGate = new();
 
     public event Action<string>? StatusChanged;
 
@@ -48,12 +50,15 @@ public sealed class PresenceService : IAsyncDisposable
         get => _paused;
         set
         {
-            _paused = value;
-            if (value)
+            lock (_pauseGate)
             {
-                // Pausing clears presence at once; resuming leaves it to the next Tick to publish
-                // again.
-                _publisher.Clear();
+                _paused = value;
+                if (value)
+                {
+                    // Pausing clears presence at once; resuming leaves it to the next Tick to publish
+                    // again.
+                    _publisher.Clear();
+                }
             }
         }
     }
@@ -171,7 +176,8 @@ public sealed class PresenceService : IAsyncDisposable
 
             foreach (var processName in integration.ProcessNames)
             {
-                foreach (var process in Process.GetProcessesByName(processName))
+                var processes = Process.GetProcessesByName(processName);
+                foreach (var process in processes)
                 {
                     // Recorded before the backoff check so a process still in backoff is not
                     // pruned from the failure tables.
@@ -188,7 +194,7 @@ public sealed class PresenceService : IAsyncDisposable
                         }
 
                         // Each Process from GetProcessesByName holds its own handle; any not
-                        // handed to Attach is disposed here.
+                        // handed to Attach is disposed here or after a successful attach.
                         process.Dispose();
                         continue;
                     }
@@ -210,6 +216,11 @@ public sealed class PresenceService : IAsyncDisposable
                         _accessDenied.Remove(process.Id);
                         Log.Info($"Attached to {integration.DisplayName} ({processName}.exe, PID {process.Id})");
                         SetStatus(integration.DisplayName + " detected");
+                        foreach (var other in processes.Where(p => p != process))
+                        {
+                            other.Dispose();
+                        }
+
                         // Stops at the first successful attach; integrations earlier in the list,
                         // and process names earlier within one, take precedence.
                         return;
@@ -274,10 +285,13 @@ public sealed class PresenceService : IAsyncDisposable
             config.Presence, gameConfig.Assets);
         SetStatus($"{integration.DisplayName}: {activity.Details}" + (activity.State is null ? "" : $" · {activity.State}"));
 
-        if (!_paused)
+        lock (_pauseGate)
         {
-            // Polling and the status line keep running while paused; only publishing is skipped.
-            _publisher.Update(gameConfig.EffectiveApplicationId, activity);
+            if (!_paused)
+            {
+                // Polling and the status line keep running while paused; only publishing is skipped.
+                _publisher.Update(gameConfig.EffectiveApplicationId, activity);
+            }
         }
     }
 
