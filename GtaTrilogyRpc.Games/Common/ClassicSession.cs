@@ -25,7 +25,7 @@ internal sealed class ClassicSession : GameSessionBase
     private string? _lastOutdoorRegion;
 
     // For logging: the mission script and the mode are logged once per change.
-    private string? _lastMissionThread;
+    private string? _lastMissionKey;
     private GameMode? _lastMode;
 
     // Rockstar's main-module base for III, VC and SA alike.
@@ -362,33 +362,33 @@ internal sealed class ClassicSession : GameSessionBase
         }
 
         // OnAMissionFlag holds the offset of the flag variable inside script space.
-        if (!_memory.TryReadInt32(scriptSpace.Value + (uint)onMissionFlag, out var missionIndex))
+        if (!_memory.TryReadInt32(scriptSpace.Value + (uint)onMissionFlag, out var onMission))
         {
             return (PlayerActivity.Unknown, null);
         }
 
         // Clearing the last key makes the next mission log again even if it is the same script.
-        if (missionIndex == 0)
+        if (onMission == 0)
         {
-            _lastMissionThread = null;
+            _lastMissionKey = null;
             return (PlayerActivity.FreeRoam, null);
         }
 
         var (scriptName, position) = FindMissionScript(version, a);
-        var thread = scriptName is null ? null : data?.Missions?.TitleForThread(scriptName, position);
+        var title = scriptName is null ? null : data?.Missions?.TitleForThread(scriptName, position);
         // Key joins name and title so a change in either is logged once.
-        var key = scriptName + "|" + thread;
+        var key = scriptName + "|" + title;
 
-        if (key != _lastMissionThread)
+        if (key != _lastMissionKey)
         {
             Log.Info(scriptName is null
                 ? $"{Game}: on a mission (no mission script found)"
-                : $"{Game} mission script running: {scriptName} (position {position?.ToString() ?? "unknown"}) → {thread ?? "no title"}");
+                : $"{Game} mission script running: {scriptName} (position {position?.ToString() ?? "unknown"}) → {title ?? "no title"}");
 
-            _lastMissionThread = key;
+            _lastMissionKey = key;
         }
 
-        return (PlayerActivity.Mission, thread);
+        return (PlayerActivity.Mission, title);
     }
 
     /// <summary>
@@ -474,7 +474,7 @@ internal sealed class ClassicSession : GameSessionBase
             return null;
         }
 
-        double made_, total_;
+        double progressMade, totalProgress;
         // Some builds store progress as floats and others as ints; the spec flag chooses the read.
         if (version.ProgressIsFloat)
         {
@@ -483,8 +483,8 @@ internal sealed class ClassicSession : GameSessionBase
                 return null;
             }
 
-            made_ = m;
-            total_ = t;
+            progressMade = m;
+            totalProgress = t;
         }
         else
         {
@@ -493,11 +493,11 @@ internal sealed class ClassicSession : GameSessionBase
                 return null;
             }
 
-            made_ = m;
-            total_ = t;
+            progressMade = m;
+            totalProgress = t;
         }
 
-        return Completion(made_, total_, isNasty is not 0);
+        return Completion(progressMade, totalProgress, isNasty is not 0);
     }
 
     /// <summary>

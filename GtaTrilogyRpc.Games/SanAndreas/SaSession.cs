@@ -24,7 +24,7 @@ internal sealed class SaSession : GameSessionBase
     private string? _lastOutdoorRegion;
 
     // For logging: the mission script is logged once per change.
-    private string? _lastMissionThread;
+    private string? _lastMissionKey;
 
     private readonly DateTime _attachedAt = DateTime.UtcNow;
 
@@ -238,7 +238,7 @@ internal sealed class SaSession : GameSessionBase
 
         if (onMission == 0)
         {
-            _lastMissionThread = null;
+            _lastMissionKey = null;
             return (PlayerActivity.FreeRoam, null);
         }
 
@@ -246,12 +246,12 @@ internal sealed class SaSession : GameSessionBase
         var title = scriptName is null ? null : data?.Missions?.TitleForThread(scriptName);
         var key = scriptName + "|" + title;
 
-        if (key != _lastMissionThread)
+        if (key != _lastMissionKey)
         {
             Log.Info(scriptName is null
                 ? "San Andreas: on a mission (no mission script found)"
                 : $"San Andreas mission script running: {scriptName} → {title ?? "no title"}");
-            _lastMissionThread = key;
+            _lastMissionKey = key;
         }
 
         return (PlayerActivity.Mission, title);

@@ -90,9 +90,9 @@ public sealed class ClassicMissionIndex
             int following = Array.FindIndex(starts, o => o > start);
             int end = following >= 0 ? starts[following] : scm.Length;
 
-            string? self = FindLabels(scm, start, end, OpNameThread).Select(l => l.Label).FirstOrDefault();
+            string? threadName = FindLabels(scm, start, end, OpNameThread).Select(l => l.Label).FirstOrDefault();
             // A mission without a thread name can never be looked up, so it is dropped.
-            if (self is null)
+            if (threadName is null)
                 continue;
 
             Titled? registered = FindLabels(scm, start, end, OpRegisterMissionPassed)
@@ -118,7 +118,7 @@ public sealed class ClassicMissionIndex
             // running thread can be compared directly.
             missions.Add(new ClassicMissionEntry(
                 k,
-                self,
+                threadName,
                 end - start,
                 registered?.Key,
                 registered?.Title,
