@@ -177,8 +177,6 @@ internal sealed class ClassicSession : GameSessionBase
 
     private GameSnapshot ReadState(ClassicVersion v, AddressResolver a)
     {
-        var offsets = _spec.Offsets;
-
         var snapshot = new GameSnapshot
         {
             Game = Game,
@@ -237,7 +235,7 @@ internal sealed class ClassicSession : GameSessionBase
         byte playerState = 0;
         if (player is not null)
         {
-            _memory.TryReadByte((ulong)player + offsets.PlayerState, out playerState);
+            _memory.TryReadByte((ulong)player + _spec.Offsets.PlayerState, out playerState);
         }
 
         // Order sets precedence: a pause menu hides wasted or busted, and both win over a
@@ -321,17 +319,17 @@ internal sealed class ClassicSession : GameSessionBase
 
         // The in-vehicle byte is checked first because the vehicle pointer may still be set after
         // leaving.
-        if (!_memory.TryReadByte((ulong)(ped + offsets.PedInVehicle), out var inVehicle) || inVehicle == 0)
+        if (!_memory.TryReadByte(ped + offsets.PedInVehicle, out var inVehicle) || inVehicle == 0)
         {
             return null;
         }
 
-        if (!_memory.TryReadUInt32((ulong)(ped + offsets.PedVehicle), out var vehicle) || vehicle == 0)
+        if (!_memory.TryReadUInt32(ped + offsets.PedVehicle, out var vehicle) || vehicle == 0)
         {
             return null;
         }
 
-        if (!_memory.TryReadInt16((ulong)(vehicle + offsets.EntityModelIndex), out var modelIndex))
+        if (!_memory.TryReadInt16(vehicle + offsets.EntityModelIndex, out var modelIndex))
         {
             return null;
         }

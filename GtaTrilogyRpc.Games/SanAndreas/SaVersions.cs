@@ -21,7 +21,7 @@ public static class SaVersions
 
         // The 1.0 US checks read fixed absolute addresses, so they only apply when the module sits
         // at its preferred base.
-        if (memory.MainModuleBase == 0x400000)
+        if (memory.MainModuleBase == V10US.PreferredBase)
         {
             // Either of these two opcode heads at the code start is accepted as 1.0 US.
             if (memory.TryReadUInt32(0x401000, out var opcodeHead) &&
